@@ -8,10 +8,11 @@ using System.Windows.Forms;
 using Xunit;
 
 public class InstallerTests {
+  static string Temp() { return Path.Combine(Path.GetTempPath(), "correttivo-" + Guid.NewGuid().ToString("N")); }
   // A fresh copy of the stand-in games folder from stubs/, so every test can write to it.
   static string Games() {
     string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "Tales of Monkey Island");
-    string root = Path.Combine(Path.GetTempPath(), "correttivo-" + Guid.NewGuid().ToString("N"));
+    string root = Temp();
     foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
       string to = root + f.Substring(from.Length);
       Directory.CreateDirectory(Path.GetDirectoryName(to)); File.Copy(f, to);
@@ -83,17 +84,17 @@ public class InstallerTests {
   }
 
   [Fact] public void SelfTestPassesOnEmptyFolderAndReportsFailure() {
-    string dir = Path.Combine(Path.GetTempPath(), "correttivo-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir);
+    string dir = Temp(); Directory.CreateDirectory(dir);
     Assert.Equal(0, Program.Main(new[] { "--self-test", dir }));
     Assert.False(File.Exists(Path.Combine(dir, "ERRORE.txt")));
-    dir = Path.Combine(Path.GetTempPath(), "correttivo-" + Guid.NewGuid().ToString("N"));
+    dir = Temp();
     Directory.CreateDirectory(Path.Combine(dir, "Episode 3", "Pack", "0_MIS_italiano_beta.ttarch"));
     Assert.Equal(1, Program.Main(new[] { "--self-test", dir }));
     Assert.Contains("0_MIS_italiano_beta.ttarch", File.ReadAllText(Path.Combine(dir, "ERRORE.txt")));
   }
 
   [Fact] public void PreviewSavesPictureAndCloseWaitsForInstall() {
-    string file = Path.Combine(Path.GetTempPath(), "correttivo-" + Guid.NewGuid().ToString("N") + ".png");
+    string file = Temp() + ".png";
     Assert.Equal(0, Program.Main(new[] { "--preview", file }));
     using (Image image = Image.FromFile(file)) Assert.True(image.Width >= 860 && image.Height >= 800);
     using (InstallerForm form = new InstallerForm()) {
