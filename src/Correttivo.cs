@@ -21,7 +21,7 @@ public class Entry {
 }
 
 public class Plan {
-  public Entry E;
+  public Entry Entry;
   public string Target;
   public string Backup;
   public string Stage;
@@ -96,7 +96,7 @@ public static class Engine {
       if (File.Exists(target) && (File.GetAttributes(target) & FileAttributes.ReparsePoint) != 0) throw new IOException("Fichier de correctif lié non pris en charge.");
       // Existed is recorded during planning, and rollback relies on it to choose between restoring
       // and deleting.
-      plan.Add(new Plan { E = e, Target = target, Bytes = payload[e.episodio], Existed = File.Exists(target), Backup = Path.Combine(backupRoot, e.episodio.ToString(), e.file), Stage = Path.Combine(dir, ".MIS-" + Guid.NewGuid().ToString("N") + ".tmp") });
+      plan.Add(new Plan { Entry = e, Target = target, Bytes = payload[e.episodio], Existed = File.Exists(target), Backup = Path.Combine(backupRoot, e.episodio.ToString(), e.file), Stage = Path.Combine(dir, ".MIS-" + Guid.NewGuid().ToString("N") + ".tmp") });
       log("Épisode vérifié : " + e.episodio + " — " + e.cartella);
     }
     try {
@@ -105,7 +105,7 @@ public static class Engine {
         // while the game folder is still untouched. CreateNew refuses to overwrite, and the random
         // GUID name keeps stage files from colliding.
         using (FileStream s = new FileStream(p.Stage, FileMode.CreateNew, FileAccess.Write)) s.Write(p.Bytes, 0, p.Bytes.Length);
-        if (!Equal(FileHash(p.Stage), p.E.sha256)) throw new IOException("Échec de la vérification de la copie temporaire.");
+        if (!Equal(FileHash(p.Stage), p.Entry.sha256)) throw new IOException("Échec de la vérification de la copie temporaire.");
       }
       for (int i = 0; i < plan.Count; i++) {
         Plan p = plan[i];
@@ -119,8 +119,8 @@ public static class Engine {
         // Applied is set before the final hash check so that a target that was moved in but fails
         // verification is still rolled back.
         p.Applied = true;
-        if (!Equal(FileHash(p.Target), p.E.sha256)) throw new IOException("Échec de la vérification finale.");
-        log("Épisode mis à jour : " + p.E.episodio);
+        if (!Equal(FileHash(p.Target), p.Entry.sha256)) throw new IOException("Échec de la vérification finale.");
+        log("Épisode mis à jour : " + p.Entry.episodio);
       }
     } catch (Exception ex) {
       List<string> errors = new List<string>();
